@@ -177,7 +177,7 @@ namespace EBViewer
 
             string dstr;
             if (tb_saveFolder.Text.Length == 0) {
-                dstr = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+                dstr = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\";
             }
             else {
                 dstr = tb_saveFolder.Text + "\\";
