@@ -437,7 +437,7 @@ public class EventBase
                 break;
 
             case EVT21_TIME_HIGH:
-                e.t = (UInt32)((d & EVT21_HTIM_MASK)>>EVT21_HTIM_SFT) << 6;
+                e.t = (UInt64)((d & EVT21_HTIM_MASK)>>EVT21_HTIM_SFT) << 6;
                 updateTime_34(e.t);
                 break;
 
