@@ -35,7 +35,7 @@ public class PlaybackTests
         ev.resetDecoder(format);
         ev.addRawData(body);
         ulong targetTime = 1000000;
-        while (ev.isDataAvail()) {
+        for (int n = 0; n < 1000000 && ev.isDataAvail(); n++) {
             if (ev.decodeUntilTime(targetTime, 0)) targetTime += 100000;
         }
         return ev;
