@@ -457,7 +457,6 @@ public class EventBase
         {
             return false;
         }
-        byteCnt = 0;
         for (int i = currIndex; i < rawData.Length; i++)
         {
             prevData |= ((UInt64)rawData[i]) << (byteCnt * 8);

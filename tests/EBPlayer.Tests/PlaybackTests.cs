@@ -29,11 +29,11 @@ public class PlaybackTests
     }
 
     // readHeader picks the decoder; thread_raw hands the body over and decodes while targetTime advances
-    static EventBase Play(int format, byte[] body)
+    static EventBase Play(int format, params byte[][] chunks)
     {
         EventBase ev = new EventBase(2);
         ev.resetDecoder(format);
-        ev.addRawData(body);
+        foreach (byte[] chunk in chunks) ev.addRawData(chunk);
         ulong targetTime = 1000000;
         for (int n = 0; n < 1000000 && ev.isDataAvail(); n++) {
             if (ev.decodeUntilTime(targetTime, 0)) targetTime += 100000;
@@ -70,6 +70,16 @@ public class PlaybackTests
     public void PlaysEvt21()
     {
         EventBase ev = Play(EventBase.FMT_EVT21, Body(8, TimeHigh21(64000), Cd21(true, 3, 32, 7, 0x5), Cd21(false, 9, 64, 8, 0x80000000)));
+
+        AssertView(ev, (32, 7, 1), (34, 7, 1), (95, 8, 0));
+        Assert.Equal(64009UL, ev.currTime);
+    }
+
+    [Fact]
+    public void PlaysEvt21WordsSplitAcrossReads()
+    {
+        byte[] body = Body(8, TimeHigh21(64000), Cd21(true, 3, 32, 7, 0x5), Cd21(false, 9, 64, 8, 0x80000000));
+        EventBase ev = Play(EventBase.FMT_EVT21, body.Take(13).ToArray(), body.Skip(13).ToArray());
 
         AssertView(ev, (32, 7, 1), (34, 7, 1), (95, 8, 0));
         Assert.Equal(64009UL, ev.currTime);
