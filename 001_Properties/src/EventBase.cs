@@ -403,7 +403,6 @@ public class EventBase
 
         UInt64 evt;
 
-        this.byteCnt = 0;
         for (int i = currIndex; i < rawData.Length; i++)
         {
             this.prevData |= ((UInt64)rawData[i]) << (8 * this.byteCnt++);

@@ -449,6 +449,8 @@ namespace EBViewer
 
                         if (!evc.ReadData(out byte[] data)) {   //error 以外はSleepの可能性。
                             close_camera();
+                            bOpened = false;
+                            bStopping = true;
 
                             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background,
                                 new Action(() => { addLog("ReadData() failed"); }));

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using Xunit;
 
-// The EVT 3.0 rules of EBViewer's EventBase, on hand-made 16-bit words.
+// The EVT 3.0 and 2.1 rules of EBViewer's EventBase, on hand-made words.
 public class EventBaseTests
 {
     const ushort ADDR_Y = 0x0000, ADDR_X = 0x2000, VECT_BASE_X = 0x3000, VECT_12 = 0x4000, VECT_8 = 0x5000;
@@ -82,5 +82,19 @@ public class EventBaseTests
         EventBase ev = Decode(ulong.MaxValue, 0, TIME_HIGH | 0xFFF, TIME_LOW | 0xFFF, TIME_HIGH, TIME_LOW | 5);
 
         Assert.Equal(0x1000005UL, ev.currTime);
+    }
+
+    [Fact]
+    public void Evt21WordSplitAcrossChunksIsJoined()
+    {
+        ulong cd = 0x1000000000000000UL | (32UL << 43) | (7UL << 32) | 0x5;    // positive, x 32 and 34 of row 7
+        byte[] word = Enumerable.Range(0, 8).Select(i => (byte)(cd >> (8 * i))).ToArray();
+        EventBase ev = new EventBase(EventBase.FMT_EVT21);
+        ev.addRawData(word.Take(3).ToArray());
+        ev.addRawData(word.Skip(3).ToArray());
+        while (ev.isDataAvail()) ev.decodeUntilTime(1000, 0);
+
+        Assert.Equal(new ushort[] { 32, 34 }, ev.eventList.Select(e => e.x));
+        Assert.Equal(EventBase.ATTR_POSITIVE, ev.image[7, 34]);
     }
 }
