@@ -92,7 +92,8 @@ public class EventBaseTests
         EventBase ev = new EventBase(EventBase.FMT_EVT21);
         ev.addRawData(word.Take(3).ToArray());
         ev.addRawData(word.Skip(3).ToArray());
-        while (ev.isDataAvail()) ev.decodeUntilTime(1000, 0);
+        Assert.False(ev.decodeUntilTime(1000, 0));
+        Assert.False(ev.decodeUntilTime(1000, 0));
 
         Assert.Equal(new ushort[] { 32, 34 }, ev.eventList.Select(e => e.x));
         Assert.Equal(EventBase.ATTR_POSITIVE, ev.image[7, 34]);
