@@ -91,7 +91,7 @@ namespace EBPlayer
             bool readLoop = true;
             while (readLoop)
             {
-                string strBuffer = getStringFS(rawFs);
+                string strBuffer = getStringFS(fs);
                 addLog(strBuffer);
 
                 // skip if end
@@ -259,14 +259,14 @@ namespace EBPlayer
                         for (x = 0; x < IMG_VIEW_WIDTH; x++)
                         {
                             Rect r = new Rect(x, y, 1, 1);
-                            byte ptr = copiedImage[y, x];
-                            if (ptr == (byte)1)
+                            byte pixel = copiedImage[y, x];
+                            if (pixel == (byte)1)
                             {
                                 bmp_view.SetPixel(x, y, onColor);
                             }
                             else
                             {
-                                if (ptr == (byte)0)
+                                if (pixel == (byte)0)
                                 {
                                     bmp_view.SetPixel(x, y, offColor);
                                 }

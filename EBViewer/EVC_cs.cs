@@ -16,31 +16,31 @@ internal class EVC
     private IntPtr pDataBuffer;
 
     [System.Runtime.InteropServices.DllImport("EVC.dll")]
-    public static extern bool EVC_UsbOpen(out ulong pdFoundHanlde, out ulong pdWinUSBHandle);
+    public static extern bool EVC_UsbOpen(out ulong pdFoundHandle, out ulong pdWinUSBHandle);
 
     [System.Runtime.InteropServices.DllImport("EVC.dll")]
-    public static extern bool EVC_UsbClose(ulong dFoundHanlde, ulong dWinUSBHandle);
+    public static extern bool EVC_UsbClose(ulong dFoundHandle, ulong dWinUSBHandle);
 
     [System.Runtime.InteropServices.DllImport("EVC.dll")]
-    public static extern bool EVC_GetDeviceInfo(ulong dFoundHanlde, IntPtr pMakerStr, IntPtr pProductStr);
+    public static extern bool EVC_GetDeviceInfo(ulong dFoundHandle, IntPtr pMakerStr, IntPtr pProductStr);
 
     [System.Runtime.InteropServices.DllImport("EVC.dll")]
-    public static extern bool EVC_GetSpeed(ulong dFoundHanlde, IntPtr pDeviceSpeed);
+    public static extern bool EVC_GetSpeed(ulong dFoundHandle, IntPtr pDeviceSpeed);
 
     [System.Runtime.InteropServices.DllImport("EVC.dll")]
-    public static extern bool EVC_GetSerialNumber(ulong dFoundHanlde, IntPtr pSerialStr);
+    public static extern bool EVC_GetSerialNumber(ulong dFoundHandle, IntPtr pSerialStr);
 
     [System.Runtime.InteropServices.DllImport("EVC.dll")]
-    public static extern bool EVC_Connect(ulong dFoundHanlde);
+    public static extern bool EVC_Connect(ulong dFoundHandle);
 
     [System.Runtime.InteropServices.DllImport("EVC.dll")]
-    public static extern bool EVC_Start(ulong dFoundHanlde);
+    public static extern bool EVC_Start(ulong dFoundHandle);
 
     [System.Runtime.InteropServices.DllImport("EVC.dll")]
-    public static extern bool EVC_Stop(ulong dFoundHanlde);
+    public static extern bool EVC_Stop(ulong dFoundHandle);
 
     [System.Runtime.InteropServices.DllImport("EVC.dll")]
-    public static extern bool EVC_ReadData(ulong dFoundHanlde, out int length, IntPtr pData);
+    public static extern bool EVC_ReadData(ulong dFoundHandle, out int length, IntPtr pData);
 
     private ulong dFoundHandle = 0;
     private ulong dWinUSBHandle = 0;
@@ -63,9 +63,9 @@ internal class EVC
             return false;
         }
         bool result;
-        result = EVC_UsbOpen(out ulong pdFoundHanlde, out ulong pdWinUSBHandle);
+        result = EVC_UsbOpen(out ulong pdFoundHandle, out ulong pdWinUSBHandle);
         if (result) {
-            this.dFoundHandle = pdFoundHanlde;
+            this.dFoundHandle = pdFoundHandle;
             this.dWinUSBHandle = pdWinUSBHandle;
         }
         else {

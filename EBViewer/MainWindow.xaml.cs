@@ -345,18 +345,18 @@ namespace EBViewer
                                     new Action(() =>
                             {
                                 System.Drawing.Color colWhite = System.Drawing.Color.FromArgb(255, 255, 255, 255);
-                                System.Drawing.Color colOff = System.Drawing.Color.FromArgb(255, 30, 37, 52);
-                                System.Drawing.Color colOn = System.Drawing.Color.FromArgb(255, 64, 126, 200);
+                                System.Drawing.Color colOn = System.Drawing.Color.FromArgb(255, 30, 37, 52);
+                                System.Drawing.Color colOff = System.Drawing.Color.FromArgb(255, 64, 126, 200);
 
                                 for (int i = 0; i < MainWindow.IMG_VIEW_HEIGHT; i++) {
                                     for (int j = 0; j < MainWindow.IMG_VIEW_WIDTH; j++) {
                                         Rect r = new Rect(j, i, 1, 1);
                                         byte pixel = copiedImage[i, j];
                                         if (pixel == 1) {
-                                            bmp_view.SetPixel(j, i, colOff);
+                                            bmp_view.SetPixel(j, i, colOn);
                                         }
                                         else if (pixel == 0) {
-                                            bmp_view.SetPixel(j, i, colOn);
+                                            bmp_view.SetPixel(j, i, colOff);
                                         }
                                         else {
                                             bmp_view.SetPixel(j, i, colWhite);
