@@ -168,7 +168,7 @@ public class EventBase
             for (int j = 0; j < IMG_WIDTH; j++)
             {
                 dest[i, j] = image[i, j];
-                image[i, j] = 255;
+                image[i, j] = ATTR_NONE;
             }
         }
     }

@@ -50,7 +50,7 @@ namespace EBPlayer
         UInt64 targetTime = 0;
         DateTime dt_curr;
 
-        EventBase ev = new EventBase(2);
+        EventBase ev = new EventBase(EventBase.FMT_EVT30);
 
         public MainWindow()
         {
@@ -108,17 +108,17 @@ namespace EBPlayer
                 // Extract FORMAT SPEC
                 if (strBuffer.Contains("evt 3.0"))
                 {
-                    ev.resetDecoder(2);
+                    ev.resetDecoder(EventBase.FMT_EVT30);
                     continue;
                 }
                 if (strBuffer.Contains("evt 2.1"))
                 {
-                    ev.resetDecoder(1);
+                    ev.resetDecoder(EventBase.FMT_EVT21);
                     continue;
                 }
                 if (strBuffer.Contains("evt 2.0"))
                 {
-                    ev.resetDecoder(0);
+                    ev.resetDecoder(EventBase.FMT_EVT20);
                     continue;
                 }
                 if (strBuffer.Contains("serial_number"))
@@ -260,13 +260,13 @@ namespace EBPlayer
                         {
                             Rect r = new Rect(x, y, 1, 1);
                             byte pixel = copiedImage[y, x];
-                            if (pixel == (byte)1)
+                            if (pixel == EventBase.ATTR_POSITIVE)
                             {
                                 bmp_view.SetPixel(x, y, onColor);
                             }
                             else
                             {
-                                if (pixel == (byte)0)
+                                if (pixel == EventBase.ATTR_NEGATIVE)
                                 {
                                     bmp_view.SetPixel(x, y, offColor);
                                 }
@@ -405,7 +405,7 @@ namespace EBPlayer
                 if (bStopping)
                 {
                     rawFs.Close();
-                    ev.resetDecoder(2);
+                    ev.resetDecoder(EventBase.FMT_EVT30);
                     bPlaying = false;
                     bStopping = false;
                     this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() => {
@@ -460,7 +460,7 @@ namespace EBPlayer
 
                 if (ev.isDataAvail())
                 {
-                    if (ev.decodeUntilTime(targetTime, 0))
+                    if (ev.decodeUntilTime(targetTime, EventBase.POL_BOTH))
                     {
                         Thread.Sleep(50);
                     }

@@ -28,7 +28,7 @@ namespace EBViewer
 
         bool bSaveToRaw = false;
 
-        Bitmap bmp_view = new Bitmap(640, 480);
+        Bitmap bmp_view = new Bitmap(IMG_VIEW_WIDTH, IMG_VIEW_HEIGHT);
 
         const int IMG_VIEW_WIDTH = 640;   //表示領域の幅
         const int IMG_VIEW_HEIGHT = 480;  //表示領域の高さ
@@ -42,7 +42,7 @@ namespace EBViewer
         string serialNumberStr = "";
 
         //C#の参照渡しを使ったデータの授受バッファ
-        byte[,] copiedImage = new byte[480, 640];
+        byte[,] copiedImage = new byte[IMG_VIEW_HEIGHT, IMG_VIEW_WIDTH];
         bool bDataRequest = false;
         bool bDataReady = false;
 
@@ -58,7 +58,7 @@ namespace EBViewer
         bool bStopping = false;
         bool bClosing = false;
 
-        EventBase ev = new EventBase(2);
+        EventBase ev = new EventBase(EventBase.FMT_EVT30);
 
         DateTime dt_curr = DateTime.Now;
         ulong targetTime = 0;
@@ -123,7 +123,7 @@ namespace EBViewer
             }
             else {
                 addLog("-I- Start");
-                ev.resetDecoder(2);
+                ev.resetDecoder(EventBase.FMT_EVT30);
 
                 if (bSaveToRaw) {
                     createRawFile();
@@ -248,9 +248,9 @@ namespace EBViewer
             }
             addLog("-I- Get_Speed()");
             switch (speed) {
-            case 1: addLog("Device connected in Low-Speed"); break;
-            case 2: addLog("Device connected in Full-Speed"); break;
-            case 3: addLog("Device connected in High-Speed"); break;
+            case EVC.LOW_SPEED: addLog("Device connected in Low-Speed"); break;
+            case EVC.FULL_SPEED: addLog("Device connected in Full-Speed"); break;
+            case EVC.HIGH_SPEED: addLog("Device connected in High-Speed"); break;
             }
 
             if (!evc.GetSerialNumber(out serialNumberStr)) {
@@ -352,10 +352,10 @@ namespace EBViewer
                                     for (int j = 0; j < MainWindow.IMG_VIEW_WIDTH; j++) {
                                         Rect r = new Rect(j, i, 1, 1);
                                         byte pixel = copiedImage[i, j];
-                                        if (pixel == 1) {
+                                        if (pixel == EventBase.ATTR_POSITIVE) {
                                             bmp_view.SetPixel(j, i, colOn);
                                         }
-                                        else if (pixel == 0) {
+                                        else if (pixel == EventBase.ATTR_NEGATIVE) {
                                             bmp_view.SetPixel(j, i, colOff);
                                         }
                                         else {
@@ -467,7 +467,7 @@ namespace EBViewer
                         }
 
                         if (ev.isDataAvail()) { //decode until targetTime
-                            ev.decodeUntilTime(targetTime,0);
+                            ev.decodeUntilTime(targetTime, EventBase.POL_BOTH);
                         }
 
                         //updateViewMap
