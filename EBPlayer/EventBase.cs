@@ -406,7 +406,7 @@ public class EventBase
                 e_based.copy(e);
                 for ( int i=0; i < 32; i++)
                 {
-                    if ((d & (((UInt64)1) << (i))) != 0)
+                    if ((d & ((UInt64)1 << i)) != 0)
                     {
                         addEvent(e_based, polarity);
                         updateImage(e_based, polarity);
@@ -427,7 +427,7 @@ public class EventBase
                 e_based.copy(e);
                 for (int i = 0; i < 32; i++)
                 {
-                    if ((d & (((UInt64)1) << (i))) != 0)
+                    if ((d & ((UInt64)1 << i)) != 0)
                     {
                         addEvent(e_based, polarity);
                         updateImage(e_based, polarity);
@@ -437,7 +437,7 @@ public class EventBase
                 break;
 
             case EVT21_TIME_HIGH:
-                e.t = (UInt64)((d & EVT21_HTIM_MASK)>>EVT21_HTIM_SFT) << 6;
+                e.t = ((d & EVT21_HTIM_MASK) >> EVT21_HTIM_SFT) << 6;
                 updateTime_34(e.t);
                 break;
 
@@ -465,7 +465,7 @@ public class EventBase
             // Set buffer as unsigned long
             if (byteCnt == 8)
             {
-                UInt64 d = (UInt64)prevData;
+                UInt64 d = prevData;
 
                 prevData = 0;
                 byteCnt = 0;
@@ -485,8 +485,6 @@ public class EventBase
     public bool decodeSub_30(UInt16 d, UInt64 timeLimit, int polarity)
     {
         currCmd = (UInt16)(d & EVT30_MASK);
-        UInt32 timeL;
-
         switch (currCmd)
         {
             case EVT_ADDR_Y:
@@ -495,7 +493,7 @@ public class EventBase
                 break;
 
             case EVT_ADDR_X:
-                e.p = ((d & (UInt16)(1 << 11)) != 0) ? (byte)1 : (byte)0;
+                e.p = ((d & (1 << 11)) != 0) ? (byte)1 : (byte)0;
                 e.x = (UInt16)(d & 0x7ff);
                 addEvent(e, polarity);
                 updateImage(e, polarity);
@@ -503,7 +501,7 @@ public class EventBase
                 break;
 
             case VECT_BASE_X:
-                e.p = ((d & (UInt16)(1 << 11)) != 0) ? (byte)1 : (byte)0;
+                e.p = ((d & (1 << 11)) != 0) ? (byte)1 : (byte)0;
                 e.x = (UInt16)(d & 0x7ff);
                 e_based = e;
                 prevCmd = currCmd;
@@ -536,7 +534,7 @@ public class EventBase
                 break;
 
             case EVT_TIME_LOW:
-                e.t = (uint)((uint)(e.t & (UInt64)0xFFFF000) | (d & (UInt16)(0xFFF)));
+                e.t = (e.t & 0xFFFF000) | ((UInt64)d & 0xFFF);
                 updateTime_24((uint)e.t);
                 if (currTime >= timeLimit)
                 {
@@ -546,8 +544,7 @@ public class EventBase
                 break;
 
             case EVT_TIME_HIGH:
-                timeL = (uint)(d & 0xFFF);
-                e.t = (uint)(timeL) << 12;
+                e.t = ((UInt64)d & 0xFFF) << 12;
                 updateTime_24((uint)e.t);
                 if (currTime >= timeLimit)
                 {
@@ -557,14 +554,14 @@ public class EventBase
                 break;
 
             case CONTINUED_4:
-                if (decodeSub_30((UInt16)(((UInt16)prevCmd) | (UInt16)(d & 0x0F)), timeLimit, polarity) == true)
+                if (decodeSub_30((UInt16)(prevCmd | (d & 0x0F)), timeLimit, polarity) == true)
                 {
                     return true;
                 }
                 break;
 
             case CONTINUED_12:
-                if (decodeSub_30((UInt16)(((UInt16)prevCmd) | (UInt16)(d & 0xFFF)), timeLimit, polarity) == true)
+                if (decodeSub_30((UInt16)(prevCmd | (d & 0xFFF)), timeLimit, polarity) == true)
                 {
                     return true;
                 }

@@ -31,9 +31,9 @@ public class EventBase
     private const uint EXT20_CONTINUED  = 0xF0000000;
 
     private const uint EVT20_TIME_MASK  = 0xFC00000;
-    private const int  EVT20_TIME_SFT = 0x00000016;
+    private const int  EVT20_TIME_SFT = 22;
     private const uint EVT20_X_MASK     = 0x003FF800;
-    private const int  EVT20_X_SFT = 0x0000000B;
+    private const int  EVT20_X_SFT = 11;
     private const uint EVT20_Y_MASK     = 0x000007FF;
     private const int  EVT20_Y_SFT = 0;
     private const uint EVT20_HTIM_MASK  = 0x0FFFFFFF;
@@ -47,15 +47,15 @@ public class EventBase
     private const ulong EXT21_TRIGGER   = 0xA000000000000000UL;
 
     private const ulong EVT21_TIME_MASK = 0x0FC0000000000000UL;
-    private const int   EVT21_TIME_SFT = 0x00000036;
+    private const int   EVT21_TIME_SFT = 54;
     private const ulong EVT21_X_MASK    = 0x003FF80000000000UL;
-    private const int   EVT21_X_SFT = 0x0000002B;
+    private const int   EVT21_X_SFT = 43;
     private const ulong EVT21_Y_MASK    = 0x000007FF00000000UL;
-    private const int   EVT21_Y_SFT = 0x00000020;
+    private const int   EVT21_Y_SFT = 32;
     private const ulong EVT21_V_MASK    = 0x00000000FFFFFFFFUL;
     private const int   EVT21_V_SFT = 0;
     private const ulong EVT21_HTIM_MASK = 0x0FFFFFFF00000000UL;
-    private const int   EVT21_HTIM_SFT = 0x00000020;
+    private const int   EVT21_HTIM_SFT = 32;
 
     // for EVT3.0 event decoding
     private const UInt16 EVT30_MASK      = 0xF000;
@@ -205,7 +205,7 @@ public class EventBase
 
     public bool isDataAvail()
     {
-        return this.rawDataList.Count > 0 ? true : false;
+        return this.rawDataList.Count > 0;
     }
 
 
@@ -319,7 +319,7 @@ public class EventBase
             default:
                 break;
         }
-        return (currTime < timeLimit) ? false : true;
+        return currTime >= timeLimit;
     }
 
 
@@ -386,7 +386,7 @@ public class EventBase
                 }
                 break;
             case EVT21_TIME_HIGH:
-                this.e.t = (UInt64)((d & EVT21_HTIM_MASK) >> EVT21_HTIM_SFT) << 6;
+                this.e.t = ((d & EVT21_HTIM_MASK) >> EVT21_HTIM_SFT) << 6;
                 this.updateTime_34(this.e.t);
                 break;
             case EXT21_TRIGGER:
@@ -394,7 +394,7 @@ public class EventBase
                 break;
         }
 
-        return (this.currTime < timeLimit) ? false : true;
+        return this.currTime >= timeLimit;
     }
 
     public bool decodeUntilTime_21(byte[] rawData, UInt64 timeTo, int polarity)
@@ -429,7 +429,6 @@ public class EventBase
     public bool decodeSub_30(UInt16 d, UInt64 timeLimit, int polarity)
     {
         this.currCmd = (UInt16)(d & EVT30_MASK);
-        UInt32 t32;
         switch (this.currCmd)
         {
             case EVT_ADDR_Y:
@@ -452,7 +451,7 @@ public class EventBase
             case VECT_12:
                 for (int i = 0; i < 12; i++)
                 {
-                    if ((d & ((UInt64)1 << i)) != 0) {
+                    if ((d & (1 << i)) != 0) {
                         this.addEvent(e_based, polarity);
                         this.updateImage(e_based, polarity);
                     }
@@ -463,7 +462,7 @@ public class EventBase
             case VECT_8:
                 for (int i = 0; i < 8; i++)
                 {
-                    if ((d & ((UInt64)1 << i)) != 0) {
+                    if ((d & (1 << i)) != 0) {
                         this.addEvent(e_based, polarity);
                         this.updateImage(e_based, polarity);
                     }
@@ -472,14 +471,13 @@ public class EventBase
                 this.prevCmd = this.currCmd;
                 break;
             case EVT_TIME_LOW:
-                this.e.t = (UInt32)((this.e.t & 0xFFFF000) | (UInt64)(d & 0xFFF));
+                this.e.t = (this.e.t & 0xFFFF000) | ((UInt64)d & 0xFFF);
                 this.updateTime_24((UInt32)this.e.t);
                 if (this.currTime >= timeLimit) return true;
                 this.prevCmd = this.currCmd;
                 break;
             case EVT_TIME_HIGH:
-                t32 = (UInt32)(d & 0xFFF);
-                this.e.t = (UInt32)(t32 << 12);
+                this.e.t = ((UInt64)d & 0xFFF) << 12;
                 this.updateTime_24((UInt32)this.e.t);
                 if (this.currTime >= timeLimit) return true;
                 this.prevCmd = this.currCmd;
