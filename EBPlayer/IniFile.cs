@@ -73,7 +73,7 @@ class IniFile
     /// </summary>
     public void setValueInt(string section, string key, int val)
     {
-        int flg = WritePrivateProfileString(section, key, val.ToString(), this.ini_file_path);
+        WritePrivateProfileString(section, key, val.ToString(), this.ini_file_path);
     }
 
     /// <summary>
@@ -81,6 +81,6 @@ class IniFile
     /// </summary>
     public void setValueString(string section, string key, string val)
     {
-        int flg = WritePrivateProfileString(section, key, val, this.ini_file_path);
+        WritePrivateProfileString(section, key, val, this.ini_file_path);
     }
 }

@@ -258,7 +258,6 @@ namespace EBPlayer
                     {
                         for (x = 0; x < IMG_VIEW_WIDTH; x++)
                         {
-                            Rect r = new Rect(x, y, 1, 1);
                             byte pixel = copiedImage[y, x];
                             if (pixel == EventBase.ATTR_POSITIVE)
                             {
@@ -317,7 +316,7 @@ namespace EBPlayer
             {
                 s_int = (Int32)(t / 1000000);
                 s = s_int.ToString() + "s ";
-                t = t - (UInt64)s_int * (UInt64)1000000;
+                t = t - (UInt64)s_int * 1000000;
             }
             if (t > 1000)
             {
@@ -330,7 +329,7 @@ namespace EBPlayer
                 {
                     s += ms_int.ToString() + "ms ";
                 }
-                t = t - (UInt64)ms_int * (UInt64)1000;
+                t = t - (UInt64)ms_int * 1000;
             }
             if (s_int > 0 || ms_int > 0)
             {
@@ -469,7 +468,7 @@ namespace EBPlayer
                 if (bDataRequest && !bDataReady)
                 {
                     ev.moveImage(copiedImage);
-                    int n = ev.purgeEvent();
+                    ev.purgeEvent();
                     bDataReady = true;
 
                     if (ev.currTime < targetTime + 100000)

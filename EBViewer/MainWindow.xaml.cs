@@ -116,7 +116,7 @@ namespace EBViewer
 
         private void btn_start_Click(object sender, RoutedEventArgs e)
         {
-            bSaveToRaw = (cb_saveToRaw.IsChecked == true) ? true : false;
+            bSaveToRaw = cb_saveToRaw.IsChecked == true;
 
             if (!evc.Start()) {
                 addLog("-E- Start failed");
@@ -172,7 +172,7 @@ namespace EBViewer
 
         private void createRawFile()
         {
-            bSaveToRaw = (cb_saveToRaw.IsChecked == true) ? true : false;
+            bSaveToRaw = cb_saveToRaw.IsChecked == true;
             if (!bSaveToRaw) return;
 
             string dstr;
@@ -350,7 +350,6 @@ namespace EBViewer
 
                                 for (int i = 0; i < MainWindow.IMG_VIEW_HEIGHT; i++) {
                                     for (int j = 0; j < MainWindow.IMG_VIEW_WIDTH; j++) {
-                                        Rect r = new Rect(j, i, 1, 1);
                                         byte pixel = copiedImage[i, j];
                                         if (pixel == EventBase.ATTR_POSITIVE) {
                                             bmp_view.SetPixel(j, i, colOn);
@@ -478,7 +477,7 @@ namespace EBViewer
                             if (bDataRequest && !bDataReady) {
                                 ev.moveImage(copiedImage);
 
-                                int count = ev.purgeEvent(); //debug_count
+                                ev.purgeEvent();
                                 bDataReady = true;
 
                                 Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background,
@@ -497,7 +496,7 @@ namespace EBViewer
                         }
                     }
                     else {  //Not Running
-                        if (!evc.GetSpeed(out int sp)) {
+                        if (!evc.GetSpeed(out _)) {
                             close_camera();
                             bOpened = false;
                         }
@@ -523,7 +522,7 @@ namespace EBViewer
             }
 
             str = ini.getValueString("raw", "saveToRaw");
-            cb_saveToRaw.IsChecked = (str.Equals("yes")) ? true : false;
+            cb_saveToRaw.IsChecked = str.Equals("yes");
 
             str = ini.getValueString("raw", "saveFolder");
             tb_saveFolder.Text = str;
